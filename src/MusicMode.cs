@@ -1,0 +1,10 @@
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace StackUp
+{
+    /// <summary>
+    /// Which music state is playing.
+    /// </summary>
+    public enum MusicMode { Normal, Paused, End }
+}
