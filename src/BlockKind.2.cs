@@ -2,8 +2,6 @@ using UnityEngine;
 
 namespace StackUp
 {
-    public enum Mat { Plain, Tofu, Cloud, Ice, Stone }
-    public enum ShapeId { I, O, T, L, J, S, Z }
     /// <summary>
     /// Placement grades, ordered from worst to best.
     /// </summary>

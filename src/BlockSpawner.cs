@@ -104,7 +104,7 @@
                     // A passed inspection refills undo charges, capped at the configured maximum;
                     // e.g. 2 charges, 1 left, refill 1 gives 2, and with 2 left it stays at 2.
                     // Other results leave the charges alone.
-                    case InspectionResult.Pass: UndoLeft = Mathf.Min(cfg.undoCharges, UndoLeft + cfg.undoRefillOnPass); break;
+                    case InspectionResult.Passed: UndoLeft = Mathf.Min(cfg.undoCharges, UndoLeft + cfg.undoRefillOnPass); break;
                 }
             }
 

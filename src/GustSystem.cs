@@ -146,7 +146,7 @@ namespace StackUp
             // The regen timer is capped at one full period and is not reset, so progress toward
             // the next charge carries over the spend.
             regenTimer = Mathf.Min(regenTimer, cfg.breathRegenTime);
-            GameEvents.RaiseGust(dir != 0 ? GustKind.Slide : GustKind.Settle, dir, target);
+            GameEvents.RaiseGust(dir != 0 ? GustKind.Push : GustKind.Press, dir, target);
             GameEvents.RaiseBreathChanged(Charges);
         }
 
@@ -179,7 +179,7 @@ namespace StackUp
         {
             GameConfig cfg = GameConfig.I;
             int dir = HeldDirection();
-            GustKind kind = dir != 0 ? GustKind.Slide : GustKind.Settle;
+            GustKind kind = dir != 0 ? GustKind.Push : GustKind.Press;
             ApplyEffect(target, dir);
 
             Charges--;

@@ -126,9 +126,9 @@ namespace StackUp
         {
             foreach (Block b in TowerManager.I.AllBlocks)
             {
-                // Held blocks are ignored so a block in the player's hands never holds up the
+                // Carried blocks are ignored so a block in the player's hands never holds up the
                 // inspection.
-                if (b == null || b.IsDying || b.state == BlockState.Held) continue;
+                if (b == null || b.IsDying || b.state == BlockState.Carried) continue;
                 if (b.state == BlockState.Falling) return true;
                 if (b.state != BlockState.Rubble && !b.IsStill) return true;
             }

@@ -10,6 +10,7 @@ namespace StackUp
         CalmDay,
         BreezyDay,
         SlipperyDay,
-        StickyDay
+        StickyDay,
+        FullSend
     }
 }

@@ -76,7 +76,7 @@ namespace StackUp
                 x = b.Body.position.x,
                 heightAfter = TowerManager.I != null ? TowerManager.I.StableHeight : 0f,
                 // A block that came to rest off the tower is a miss.
-                quality = !p.onTower ? Quality.Miss : p.perfect ? Quality.Perfect : p.clean ? Quality.Clean : Quality.Handled,
+                quality = !p.onTower ? Quality.Miss : p.perfect ? Quality.Perfect : p.clean ? Quality.Clean : Quality.Loose,
                 overlap = Mathf.RoundToInt(Mathf.Clamp01(p.overlap) * 100f),
                 tilt = Mathf.RoundToInt(p.tilt),
                 quick = p.quickDrop,

@@ -4,20 +4,20 @@ using TMPro;
 
 namespace StackUp
 {
-    /// <summary>Which thing on a settings row.</summary>
-    public enum RowKind { MusicVolume, MusicToggle, SfxToggle, SfxVolume, Key, ResetKeys, ResetScores, Back }
-
     /// <summary>One line of the settings screen.</summary>
     [System.Serializable]
-    public class SettingRow
+    public partial class SettingRow
     {
         public RowKind kind;
         public Act act;                  // only for a key row
         public GameObject highlight;     // the lit back of the selected line
-        public Text valueText;           // the value for keys, or a word if there is no picture
+        public TMP_Text valueText;         // the value for keys, or a word if there is no picture
         public Image toggleImage;        // the tick box picture for a toggle row
         public Slider slider;            // for a volume row
 
+        /// <summary>
+        /// Set by the panel that owns the row; while it is null, hovering and clicking do nothing.
+        /// </summary>
         [HideInInspector] public SettingsPanel owner;
     }
 

@@ -2,8 +2,6 @@ using UnityEngine;
 
 namespace StackUp
 {
-    public enum Expression { Normal, Excite, Point }
-
     /// <summary>
     /// Layers two-sine hover, a damped lean spring, breathing and short kicks into one transform
     /// each frame, all relative to the pose captured in Awake.
@@ -112,7 +110,7 @@ namespace StackUp
         {
             pointUntil = Time.time + pointTime;
             pointMirror = (dir < 0);
-            if (kind == GustKind.Spread)
+            if (kind == GustKind.Push)
                 AddKick(0.08f, 0.25f, new Vector2(0.12f * (dir == 0 ? 1 : dir), 0f), -4f * (dir == 0 ? 1 : dir), 0f);
             else
                 AddKick(0.08f, 0.25f, new Vector2(0f, -0.06f), 0f, 0f); // squash

@@ -138,9 +138,9 @@ namespace StackUp
             float top = 0f, stableTop = 0f; int n = 0;
             foreach (var b in blocks)
             {
-                // Blocks still pending or falling do not count toward height; settling ones count
+                // Blocks still carried or falling do not count toward height; settling ones count
                 // for Height but not StableHeight.
-                if (b == null || b.IsDying || b.state == BlockState.Pending || b.state == BlockState.Falling)
+                if (b == null || b.IsDying || b.state == BlockState.Carried || b.state == BlockState.Falling)
                     continue;
                 float h = b.Top - groundTop;
                 if (h > top) top = h;

@@ -111,7 +111,7 @@ namespace StackUp
             if (marks == null) return;
             foreach (var m in marks)
             {
-                var sprite = m.result == InspectionResult.Pass ? flagPass
+                var sprite = m.result == InspectionResult.Passed ? flagPass
                            : m.result == InspectionResult.Noted ? flagNoted : flagFail;
                 // A mark whose sprite is unset gets no flag, and its height is skipped too,
                 // keeping flagRects and flagHeights index-aligned.
