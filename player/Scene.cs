@@ -217,11 +217,13 @@ namespace StackUp.Player
             end.newBestStamp = Text("NewBest", endPanel, "new best!").gameObject;
             end.newHighScoreBanner = Text("NewHighScore", endPanel, "new high score!").gameObject;
             end.scoresList = Scores("Board", endPanel, 10, 0);
+            // Before the initials entry, so the Enter that confirms the initials is not also read as a
+            // choice by the buttons it unlocks.
+            end.buttons = Menu(endPanel, MenuCommand.PlayAgain, MenuCommand.QuitToTitle);
             var initials = Rect("Initials", endPanel, new Vector2(300f, 80f)).gameObject.AddComponent<InitialsEntry>();
             initials.letters = Enumerable.Range(1, 3).Select(i => Text("Letter" + i, initials.transform)).ToArray();
             initials.underline = Rect("Underline", initials.transform, new Vector2(60f, 6f));
             end.initials = initials;
-            end.buttons = Menu(endPanel, MenuCommand.PlayAgain, MenuCommand.QuitToTitle);
             flow.endScreen = end;
             flow.endPanel = endPanel.gameObject;
 

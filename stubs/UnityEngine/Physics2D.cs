@@ -105,6 +105,8 @@ namespace UnityEngine
     {
         static int nextId;
         [NonSerialized] internal readonly int id = ++nextId;
+        [NonSerialized] internal Bounds box;          // this step's world box
+        [NonSerialized] internal Rigidbody2D body;    // this step's body
         public Vector2 offset;
         public bool isTrigger;
         public PhysicsMaterial2D sharedMaterial;
@@ -267,30 +269,35 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>What one step works on: the solid colliders, their bodies and their boxes.</summary>
+        /// <summary>What one step works on: the solid colliders with their bodies and boxes, and for
+        /// each moving body its own colliders and the ones near enough to touch them.</summary>
         sealed class World
         {
             public readonly List<Collider2D> solid = colliders.Where(Solid).ToList();
-            public readonly Dictionary<Collider2D, Rigidbody2D> owner = new Dictionary<Collider2D, Rigidbody2D>();
-            public readonly Dictionary<Collider2D, Bounds> box = new Dictionary<Collider2D, Bounds>();
             public readonly Dictionary<Rigidbody2D, List<Collider2D>> parts = new Dictionary<Rigidbody2D, List<Collider2D>>();
-            public World()
+            public readonly Dictionary<Rigidbody2D, List<Collider2D>> near = new Dictionary<Rigidbody2D, List<Collider2D>>();
+            public World(HashSet<Rigidbody2D> moving)
             {
                 foreach (var c in solid)
                 {
-                    var rb = c.attachedRigidbody;
-                    owner[c] = rb;
-                    box[c] = c.Aabb();
-                    if (rb == null) continue;
-                    if (!parts.TryGetValue(rb, out var list)) parts[rb] = list = new List<Collider2D>();
+                    c.body = c.attachedRigidbody;
+                    c.box = c.Aabb();
+                    if (c.body == null || !moving.Contains(c.body)) continue;
+                    if (!parts.TryGetValue(c.body, out var list)) parts[c.body] = list = new List<Collider2D>();
                     list.Add(c);
+                }
+                foreach (var pair in parts)
+                {
+                    var all = pair.Value[0].box;
+                    foreach (var c in pair.Value) all.Encapsulate(c.box);
+                    near[pair.Key] = solid.Where(c => c.body != pair.Key && Overlap(all, c.box, 0.25f, out _, out _)).ToList();
                 }
             }
             public void Shift(Rigidbody2D rb, Vector2 d)
             {
                 rb.position += d;
                 if (!parts.TryGetValue(rb, out var list)) return;
-                foreach (var c in list) { var b = box[c]; b.center += (Vector3)d; box[c] = b; }
+                foreach (var c in list) c.box.center += (Vector3)d;
             }
         }
 
@@ -311,14 +318,14 @@ namespace UnityEngine
                 before[rb] = rb.linearVelocity;
             }
 
-            var w = new World();
+            var w = new World(new HashSet<Rigidbody2D>(moving));
             var support = new Dictionary<Rigidbody2D, (float mu, float vx)>();
             var order = moving.Where(w.parts.ContainsKey).OrderBy(r => r.position.y).ToList();
             for (int it = 0; it < Iterations; it++)
                 foreach (var rb in order)
                     foreach (var ca in w.parts[rb])
-                        foreach (var cb in w.solid)
-                            if (w.owner[cb] != rb) Resolve(w, rb, ca, w.owner[cb], cb, support);
+                        foreach (var cb in w.near[rb])
+                            Resolve(w, rb, ca, cb.body, cb, support);
             foreach (var pair in support)
             {
                 var rb = pair.Key;
@@ -333,16 +340,16 @@ namespace UnityEngine
             var events = new List<(Collider2D a, Collider2D b)>();
             foreach (var rb in order)
                 foreach (var ca in w.parts[rb])
-                    foreach (var cb in w.solid)
+                    foreach (var cb in w.near[rb])
                     {
-                        if (w.owner[cb] == rb || !Touch(w.box[ca], w.box[cb], ca, cb, null)) continue;
+                        if (!Touch(ca.box, cb.box, ca, cb, null)) continue;
                         var key = ca.id < cb.id ? (ca.id, cb.id) : (cb.id, ca.id);
                         if (now.Add(key) && !touching.Contains(key)) events.Add((ca, cb));
                     }
             touching = now;
             foreach (var (ca, cb) in events)
             {
-                Rigidbody2D ra = w.owner[ca], rb = w.owner[cb];
+                Rigidbody2D ra = ca.body, rb = cb.body;
                 Vector2 va = before.TryGetValue(ra, out var x) ? x : ra.linearVelocity;
                 Vector2 vb = rb == null ? Vector2.zero : before.TryGetValue(rb, out var y) ? y : rb.linearVelocity;
                 Send(ra.gameObject, ca, cb, va - vb);
@@ -362,7 +369,7 @@ namespace UnityEngine
 
         static void Resolve(World w, Rigidbody2D ra, Collider2D ca, Rigidbody2D rb, Collider2D cb, Dictionary<Rigidbody2D, (float, float)> support)
         {
-            Bounds a = w.box[ca], b = w.box[cb];
+            Bounds a = ca.box, b = cb.box;
             if (!Overlap(a, b, 0f, out float ox, out float oy) || ox <= 0f || oy <= 0f) return;
             bool otherMoves = rb != null && Simulated(rb);
             float mu = Mathf.Sqrt(ca.Friction * cb.Friction);
