@@ -80,7 +80,7 @@ namespace StackUp.Player
         }
 
         static string Plain(string rich) =>
-            Regex.Replace(Regex.Replace(rich, "<pos=[^>]*>", "  "), "<[^>]*>", "").Replace("\n", "\n    ");
+            Regex.Replace(Regex.Replace(Regex.Replace(rich, "<pos=[^>]*>", "  "), "</?u>", "_"), "<[^>]*>", "").Replace("\n", "\n    ");
 
         /// <summary>The screen as text: active panels, visible texts and pictures, GUI labels, sounds.</summary>
         public string Screen()

@@ -383,6 +383,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             fixedAccumulator = 0f;
             Application.quitRequested = false;
+            Random.InitState(Random.InitialSeed);
             InputState.Reset();
             AudioSource.played.Clear();
             GUI.labels.Clear();

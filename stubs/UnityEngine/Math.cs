@@ -290,7 +290,8 @@ namespace UnityEngine
     /// <summary>Seeded once, so runs of the player repeat exactly.</summary>
     public static class Random
     {
-        static System.Random rng = new System.Random(12345);
+        internal const int InitialSeed = 12345;
+        static System.Random rng = new System.Random(InitialSeed);
         public static void InitState(int seed) { rng = new System.Random(seed); }
         public static float value => (float)rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);

@@ -42,7 +42,11 @@ namespace UnityEngine
             var v = Values;
             var dir = Path.GetDirectoryName(loadedFrom);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            File.WriteAllText(loadedFrom, JsonSerializer.Serialize(v));
+            File.WriteAllText(loadedFrom, JsonSerializer.Serialize(v, new JsonSerializerOptions
+            {
+                WriteIndented = true,
+                Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            }));
         }
     }
 
