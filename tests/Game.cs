@@ -42,6 +42,19 @@ namespace StackUp.Tests
         /// <summary>A run started from the title's first word.</summary>
         public Game StartRun() => ToTitle().Run("press enter", "wait 0.6");
 
+        /// <summary>A block of the scene's prefab laid into the tower at a pose, as the tower would hold it.</summary>
+        public static Block Place(ShapeId shape, Mat mat, float x, float y, float rot = 0f, BlockState state = BlockState.Stable, bool frozen = true)
+        {
+            var b = UnityEngine.Object.Instantiate(BlockSpawner.I.blockPrefab);
+            b.Init(new BlockKind(shape, mat), null);
+            foreach (var c in b.Colliders) c.isTrigger = false;
+            b.Body.bodyType = frozen ? RigidbodyType2D.Static : RigidbodyType2D.Dynamic;
+            b.SetCarriedPose(new Vector2(x, y), rot);
+            b.state = state;
+            GameEvents.RaiseBlockSpawned(b);
+            return b;
+        }
+
         public void Dispose()
         {
             Host.End();
