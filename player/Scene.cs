@@ -83,6 +83,8 @@ namespace StackUp.Player
                 return word;
             }).ToArray();
             list.underline = Rect("Underline", list.transform, new Vector2(300f, 6f));
+            list.arrowLeft = Rect("ArrowLeft", list.transform, new Vector2(30f, 30f));
+            list.arrowRight = Rect("ArrowRight", list.transform, new Vector2(30f, 30f));
             return list;
         }
 
@@ -261,11 +263,12 @@ namespace StackUp.Player
             hud.restartText = Text("Restart", panel);
             hud.heightBar = Rect("HeightBar", panel, new Vector2(40f, 600f));
             hud.heightFill = hud.heightBar.gameObject.AddComponent<Image>();
+            hud.heightFill.sprite = Blank("height");
             hud.heightMarker = Rect("HeightMarker", hud.heightBar, new Vector2(40f, 40f));
             hud.bestMarker = Rect("BestMarker", hud.heightBar, new Vector2(40f, 40f));
             hud.inspectionMarkerTemplate = Picture("InspectionMark", hud.heightBar, Blank("flag")).rectTransform;
             hud.inspectionMarkerTemplate.gameObject.SetActive(false);
-            hud.swayFill = Picture("Sway", panel, null);
+            hud.swayFill = Picture("Sway", panel, Blank("sway"));
             hud.pipFull = Blank("breath");
             hud.pipEmpty = Blank("no breath");
             hud.breathPips = Enumerable.Range(1, 3).Select(i => Picture("Breath" + i, panel, null)).ToArray();
@@ -328,6 +331,7 @@ namespace StackUp.Player
                                              TofupiVisual visual, Camera cam, BlockLibrary library)
         {
             var viewer = panel.gameObject.AddComponent<TowerViewerScreen>();
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
             viewer.replica = replica;
             viewer.flier = flier;
             viewer.viewCamera = viewCam;
@@ -335,6 +339,7 @@ namespace StackUp.Player
 
             var ruler = Add<ViewerRuler>("ViewerRuler");
             ruler.cam = cam;
+            ruler.font = ruler.topFont = font;
             ruler.root = Stretch("Ruler", panel);
             ruler.root.gameObject.SetActive(false);
             ruler.tickMinor = Blank("-", 16, 4); ruler.tickMajor = Blank("--", 32, 4); ruler.topLine = Blank("top", 16, 4);
@@ -343,6 +348,7 @@ namespace StackUp.Player
 
             var browse = Stretch("Browse", panel);
             var list = browse.gameObject.AddComponent<TowerListPanel>();
+            list.font = font;
             list.headerText = Text("Header", browse);
             list.tabPlay = Text("TabPlay", browse, "play");
             list.tabDaily = Text("TabDaily", browse, "daily");
@@ -364,6 +370,7 @@ namespace StackUp.Player
 
             var infoGroup = Stretch("Info", panel);
             var info = infoGroup.gameObject.AddComponent<RunInfoPanel>();
+            info.font = font;
             info.headerText = Text("RunHeader", infoGroup);
             info.rowsRoot = Rect("Rows", infoGroup, new Vector2(620f, 540f));
             info.detailText = Text("Detail", infoGroup);

@@ -338,6 +338,10 @@ namespace StackUp.Tests
             Assert.Contains("Controls: j / d  move", s);
             Assert.DoesNotContain("sfx_", s);
             g.Run("press enter", "wait 0.6");
+            s = g.Screen;
+            Assert.Matches(@"playing: bgm_\d 0.00", s);
+            Assert.DoesNotContain("sfx_run_start", s);
+            Assert.Contains("sfx_broom_hum 0.00", s);
             float x = TofupiMover.I.transform.position.x;
             g.Run("down j", "wait 0.5", "up j");
             Assert.True(TofupiMover.I.transform.position.x < x - 1f, "the rebound key moves her");
@@ -426,7 +430,7 @@ namespace StackUp.Tests
         }
 
         [Fact]
-        public void Sound_plays_a_new_track_each_run_ducks_when_paused_and_follows_the_settings()
+        public void Sound_plays_a_new_track_each_run_ducks_when_paused_and_at_the_end_and_hums_while_playing()
         {
             using var g = new Game();
             g.StartRun();
@@ -440,6 +444,11 @@ namespace StackUp.Tests
             g.Run("press p", "wait 1", "down r", "wait 3.1", "up r", "wait 0.1");
             Assert.NotSame(first, music.clip);
             Assert.True(music.isPlaying);
+            g.Run("wait 160");
+            s = g.Screen;
+            Assert.Contains("sfx_time_up", s);
+            Assert.Equal(0.8f * 0.4f, music.volume, 3);
+            Assert.DoesNotContain("sfx_broom_hum", s.Split("playing:")[1]);
 
         }
 
