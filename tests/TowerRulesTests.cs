@@ -152,6 +152,7 @@ namespace StackUp.Tests
             Game.Place(ShapeId.O, Mat.Plain, 30f, 200f);
             g.Run("wait 5");
             Assert.True(WindSystem.I.Strength > 0.1f);
+            Assert.Contains("sfx_wind_loop", g.Screen.Split("playing:")[1]);
             var b = Drop(ShapeId.O, Mat.Plain, -30f, 6f, 0f);
             g.Run("wait 0.5");
             Assert.Equal(Mathf.Sign(WindSystem.I.Direction), Mathf.Sign(b.Body.position.x + 30f));
