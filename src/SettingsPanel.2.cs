@@ -11,7 +11,7 @@ namespace StackUp
         public RowKind kind;
         public Act act;                  // only for a key row
         public GameObject highlight;     // the lit back of the selected line
-        public TMP_Text valueText;         // the value for keys, or a word if there is no picture
+        public TMP_Text valueText;       // the value for keys, or a word if there is no picture
         public Image toggleImage;        // the tick box picture for a toggle row
         public Slider slider;            // for a volume row
 

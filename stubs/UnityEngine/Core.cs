@@ -501,15 +501,15 @@ namespace UnityEngine
                 if (c.stopped) return;
                 if (!more) { c.stack.Pop(); continue; }
                 c.yieldFrame = Time.frameCount;
+                c.realtime = top.Current is WaitForSecondsRealtime;
                 switch (top.Current)
                 {
                     case IEnumerator nested: c.stack.Push(nested); continue;
                     case WaitForSeconds w: c.until = Time.time + w.seconds; break;
-                    case WaitForSecondsRealtime w: c.until = Time.unscaledTime + w.seconds; c.realtime = true; break;
+                    case WaitForSecondsRealtime w: c.until = Time.unscaledTime + w.seconds; break;
                     case WaitForFixedUpdate _: c.fixedWait = true; break;
                     case Coroutine other: c.waitOn = other; break;
                 }
-                if (!(top.Current is WaitForSecondsRealtime)) c.realtime = false;
                 return;
             }
         }

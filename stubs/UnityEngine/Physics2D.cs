@@ -127,11 +127,14 @@ namespace UnityEngine
     public sealed class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-        internal override Vector2 HalfExtents(float angleDeg, Vector3 scale)
+        internal override Vector2 HalfExtents(float angleDeg, Vector3 scale) =>
+            Extents(new Vector2(Mathf.Abs(size.x * scale.x), Mathf.Abs(size.y * scale.y)), angleDeg);
+
+        /// <summary>Half the width and height of the axis-aligned box around a turned box.</summary>
+        internal static Vector2 Extents(Vector2 size, float angleDeg)
         {
             float a = angleDeg * Mathf.Deg2Rad, c = Mathf.Abs(Mathf.Cos(a)), s = Mathf.Abs(Mathf.Sin(a));
-            float hx = Mathf.Abs(size.x * scale.x) * 0.5f, hy = Mathf.Abs(size.y * scale.y) * 0.5f;
-            return new Vector2(c * hx + s * hy, s * hx + c * hy);
+            return new Vector2(c * size.x + s * size.y, s * size.x + c * size.y) * 0.5f;
         }
     }
 
@@ -190,13 +193,13 @@ namespace UnityEngine
 
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle)
         {
-            var probe = new Bounds(point, new BoxCollider2D { size = size }.HalfExtents(angle, Vector3.one) * 2f);
+            var probe = new Bounds(point, BoxCollider2D.Extents(size, angle) * 2f);
             return colliders.Where(c => Usable(c) && Overlap(probe, c.Aabb(), 0f, out _, out _)).ToArray();
         }
 
         public static int BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, ContactFilter2D filter, RaycastHit2D[] results, float distance)
         {
-            var box = new Bounds(origin, new BoxCollider2D { size = size }.HalfExtents(angle, Vector3.one) * 2f);
+            var box = new Bounds(origin, BoxCollider2D.Extents(size, angle) * 2f);
             var hits = new List<RaycastHit2D>();
             Sweep(box, direction, distance, filter.useTriggers, null, hits);
             return Fill(hits, results);
