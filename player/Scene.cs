@@ -188,19 +188,18 @@ namespace StackUp.Player
 
             // ---- canvas
             var canvas = Stretch("Canvas", null);
-            var sprite = new System.Func<string, Sprite>(n => Blank(n));
 
             var loadingPanel = Stretch("LoadingPanel", canvas);
             var loading = loadingPanel.gameObject.AddComponent<LoadingScreen>();
-            loading.dots = Enumerable.Range(1, 4).Select(i => Picture("Dot" + i, loadingPanel, sprite("o"))).ToArray();
-            loading.barFill = Picture("LoadingBar", loadingPanel, sprite("bar"));
+            loading.dots = Enumerable.Range(1, 4).Select(i => Picture("Dot" + i, loadingPanel, Blank("o"))).ToArray();
+            loading.barFill = Picture("LoadingBar", loadingPanel, Blank("bar"));
             loading.tipText = Text("Tip", loadingPanel);
             loading.pressKeyPrompt = Text("PressKey", loadingPanel, "press any key").gameObject;
             flow.loading = loading;
             flow.loadingPanel = loadingPanel.gameObject;
 
             var titlePanel = Stretch("TitlePanel", canvas);
-            Picture("Logo", titlePanel, sprite("stack up")).gameObject.AddComponent<Hover>();
+            Picture("Logo", titlePanel, Blank("stack up")).gameObject.AddComponent<Hover>();
             Menu(titlePanel, MenuCommand.Start, MenuCommand.Daily, MenuCommand.TowerViewer, MenuCommand.Scores, MenuCommand.Settings, MenuCommand.Quit);
             Text("Best", titlePanel).gameObject.AddComponent<TitleInfo>();
             Text("Controls", titlePanel).gameObject.AddComponent<ControlsHint>();

@@ -269,7 +269,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) => Console.Error.WriteLine(m);
         public static void LogWarning(object m) => Console.Error.WriteLine("warning: " + m);
         public static void LogError(object m) => Console.Error.WriteLine("error: " + m);
         public static void LogException(Exception e) => Console.Error.WriteLine("exception: " + e);

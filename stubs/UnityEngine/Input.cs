@@ -77,7 +77,7 @@ namespace UnityEngine.InputSystem
         public Vector2Control scroll { get; } = new Vector2Control();
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public sealed class InputAction
     {

@@ -29,7 +29,7 @@ namespace UnityEngine
         }
     }
 
-    public enum TextureFormat { Alpha8, RGB24, RGBA32 }
+    public enum TextureFormat { RGBA32 }
 
     public sealed class Texture2D : Object
     {
@@ -62,7 +62,7 @@ namespace UnityEngine
             new Sprite { texture = texture, rect = rect, pivot = pivot * rect.size, pixelsPerUnit = pixelsPerUnit, name = texture.name };
     }
 
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
+    public enum SpriteMaskInteraction { None, VisibleInsideMask }
 
     public class Renderer : Behaviour
     {

@@ -131,14 +131,10 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
 
-    public class BaseEventData
+    public class PointerEventData
     {
-        public EventSystem currentInputModule { get; }
-        public BaseEventData(EventSystem eventSystem) { currentInputModule = eventSystem; }
-    }
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public EventSystem eventSystem { get; }
+        public PointerEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
     }
 
     public class UIBehaviour : MonoBehaviour { }
@@ -203,7 +199,7 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Left, Center, Right, MidlineLeft, BottomLeft, TopLeft }
+    public enum TextAlignmentOptions { Left, MidlineLeft, BottomLeft }
 
     public class TMP_FontAsset : ScriptableObject { }
 
