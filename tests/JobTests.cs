@@ -415,6 +415,9 @@ namespace StackUp.Tests
             Assert.Contains("label: 0 m", g.Screen);
             g.Run("press z", "press e", "press e");
             Assert.Contains("Detail: block 3:", g.Screen);
+            g.Run("scroll 1");
+            Assert.Contains("Detail: block 2:", g.Screen);
+            g.Run("scroll -1");
             g.Run("press enter", "wait 3");
             Assert.DoesNotContain("it fell", g.Screen);
             g.Run("press tab");
