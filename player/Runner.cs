@@ -76,7 +76,7 @@ namespace StackUp.Player
         void Keys(string[] names, bool down)
         {
             foreach (var k in names)
-                if (!Host.Key(k, down)) output.WriteLine("no key named " + k);
+                if (!Host.Key(k, down) && down) output.WriteLine("no key named " + k);
         }
 
         static string Plain(string rich) =>
