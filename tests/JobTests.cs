@@ -111,6 +111,25 @@ namespace StackUp.Tests
         }
 
         [Fact]
+        public void Each_launch_shows_its_own_tip_and_deals_its_own_plain_run()
+        {
+            var screens = new System.Collections.Generic.HashSet<string>();
+            for (int i = 0; i < 5; i++)
+            {
+                var save = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "stackup-launch-" + System.Guid.NewGuid().ToString("N") + ".json");
+                var start = new System.Diagnostics.ProcessStartInfo("dotnet", System.IO.Path.Combine(System.AppContext.BaseDirectory, "Player.dll"))
+                    { RedirectStandardInput = true, RedirectStandardOutput = true, Environment = { ["PLAYERPREFS_FILE"] = save } };
+                using var player = System.Diagnostics.Process.Start(start);
+                player.StandardInput.Write("wait 0.5\nshow\nwait 0.7\npress space\nwait 0.3\npress enter\nwait 0.6\nshow\nquit\n");
+                player.StandardInput.Close();
+                screens.Add(player.StandardOutput.ReadToEnd());
+                player.WaitForExit();
+                System.IO.File.Delete(save);
+            }
+            Assert.True(screens.Count > 1, "five launches showed the same tip and the same run");
+        }
+
+        [Fact]
         public void A_daily_run_takes_todays_seed_and_saves_to_the_today_board_and_daily_archive()
         {
             using var g = new Game();
@@ -195,6 +214,7 @@ namespace StackUp.Tests
         public void Tower_rules_sway_frost_clouds_and_rubble_act_on_the_blocks()
         {
             using var g = new Game();
+            Random.InitState(1);   // a fixed deal: its first block makes the tower 3 m or more, so the ground beside it is off the tower
             g.StartRun().Run("press f3", "press f3", "press f2", "press f2", "press f2", "press f2");   // the next blocks are ice O
             g.Run("press space", "wait 1.3", "press space", "wait 3.5");
             var ice = BlockSpawner.I.LastDropped;

@@ -144,6 +144,7 @@ namespace StackUp.Tests
         public void Wind_rises_from_160_metres_and_pushes_falling_blocks()
         {
             using var g = new Game();
+            Random.InitState(1);   // a fixed deal: the wind keeps its direction while the block falls
             g.StartRun();
             Game.Place(ShapeId.O, Mat.Plain, 30f, 120f);
             g.Run("wait 5");

@@ -382,7 +382,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             fixedAccumulator = 0f;
             Application.quitRequested = false;
-            Random.InitState(Random.InitialSeed);
+            Random.Reseed();
             InputState.Reset();
             AudioSource.played.Clear();
             GUI.labels.Clear();

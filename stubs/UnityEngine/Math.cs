@@ -280,12 +280,12 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Seeded once, so runs of the player repeat exactly.</summary>
+    /// <summary>Seeded anew at each launch, as Unity does; InitState fixes a series.</summary>
     public static class Random
     {
-        internal const int InitialSeed = 12345;
-        static System.Random rng = new System.Random(InitialSeed);
+        static System.Random rng = new System.Random();
         public static void InitState(int seed) { rng = new System.Random(seed); }
+        internal static void Reseed() { rng = new System.Random(); }
         public static float value => (float)rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
         public static float Range(float min, float max) => min + (max - min) * value;
