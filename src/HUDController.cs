@@ -66,6 +66,7 @@ namespace StackUp
         float swayShown;
         float scorePunch;
         readonly List<RectTransform> markers = new List<RectTransform>();
+        readonly List<float> markerHeights = new List<float>();
 
         void OnEnable()
         {
@@ -91,6 +92,7 @@ namespace StackUp
             foreach (var m in markers)
                 if (m != null) Destroy(m.gameObject);
             markers.Clear();
+            markerHeights.Clear();
             if (modifierText != null && GameFlow.I != null)
                 modifierText.text = SpawnTable.ModifierName(GameFlow.I.Modifier);
             OnBreath(GameConfig.I.breathCharges);
@@ -130,6 +132,7 @@ namespace StackUp
             var m = Instantiate(inspectionMarkerTemplate, heightBar);
             m.gameObject.SetActive(true);
             markers.Add(m);
+            markerHeights.Add(height);
             PositionOnBar(m, height);
         }
 
@@ -195,6 +198,8 @@ namespace StackUp
             heightFill.fillAmount = Mathf.Clamp01(h / meterMax);
             if (heightMarker != null) PositionOnBar(heightMarker, h);
             if (bestMarker != null) PositionOnBar(bestMarker, best);
+            // Inspection markers follow the meter as it grows.
+            for (int i = 0; i < markers.Count; i++) if (markers[i] != null) PositionOnBar(markers[i], markerHeights[i]);
             heightNowText.text = "now " + Mathf.FloorToInt(h) + " m";
             heightBestText.text = "best " + Mathf.FloorToInt(best) + " m";
 

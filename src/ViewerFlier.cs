@@ -51,7 +51,7 @@ namespace StackUp
         BoxCollider2D broomCol;
         CircleCollider2D bodyCol;
         TofupiMover mover;
-        GameObject dizzyFx;
+        GameObject dizzyFx, bonkFx;
 
         Vector2 input;
         bool slow;
@@ -112,11 +112,12 @@ namespace StackUp
             if (state == State.Off) return;
             StopAllCoroutines();
             ClearFx();
-            // Destroy is deferred to the end of the frame, so the fields are cleared now to stop
-            // later code reaching the dying components.
+            // The body goes at once, since a GameObject holds one Rigidbody2D and Enter may add the
+            // next in this frame. The hit boxes' Destroy is deferred to the end of the frame, so the
+            // fields are cleared now to stop later code reaching the dying components.
             if (broomCol != null) Destroy(broomCol);
             if (bodyCol != null) Destroy(bodyCol);
-            if (rb != null) Destroy(rb);
+            if (rb != null) DestroyImmediate(rb);
             broomCol = null;
             bodyCol = null;
             rb = null;
@@ -147,7 +148,8 @@ namespace StackUp
         void ClearFx()
         {
             if (dizzyFx != null) Destroy(dizzyFx);
-            dizzyFx = null;
+            if (bonkFx != null) Destroy(bonkFx);
+            dizzyFx = bonkFx = null;
         }
 
         void OnDestroy()
@@ -407,7 +409,7 @@ namespace StackUp
         IEnumerator Bonk(Vector2 at)
         {
             if (bonkSprite == null) yield break;
-            var go = new GameObject("viewer_bonk");
+            var go = bonkFx = new GameObject("viewer_bonk");
             go.transform.position = new Vector3(at.x, at.y, 0f);
             var sr = go.AddComponent<SpriteRenderer>();
             sr.sprite = bonkSprite;

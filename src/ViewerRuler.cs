@@ -195,8 +195,9 @@ namespace StackUp
                 // m rows.
                 bool major = k % 5 == 0;
                 // Sprite, size and label text are rebuilt only when this slot's row index or step
-                // changes, so a steady camera costs only the position update.
-                if (t.k != k || t.step != step)
+                // changes or its label must show or hide, so a steady camera costs only the position
+                // update.
+                if (t.k != k || t.step != step || t.label.gameObject.activeSelf != (major || labelAll))
                 {
                     t.k = k;
                     t.step = step;

@@ -429,8 +429,10 @@ namespace StackUp.Tests
             var s = g.Screen;
             Assert.Matches(@"Altitude: \d+ m / \d+ m", s);
             Assert.Contains("RunHeader: score", s);
+            var flier = Host.FindActive("Tofupi").GetComponent<ViewerFlier>();
+            flier.Enter(flier.Position);
             g.Run("down w", "wait 1", "up w");
-            Assert.True(Host.FindActive("Tofupi").GetComponent<ViewerFlier>().Position.y > 4f);
+            Assert.True(flier.Position.y > 4f);
             g.Run("press z", "wait 1");
             Assert.Contains("label: 0 m", g.Screen);
             g.Run("press z", "press e", "press e");

@@ -29,6 +29,7 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object o) => Host.Destroy(o);
+        public static void DestroyImmediate(Object o) => Host.DestroyImmediate(o);
         public static T Instantiate<T>(T original) where T : Object => Host.Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Host.Instantiate(original, parent);
     }
@@ -65,6 +66,8 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            // As in Unity, a GameObject holds one Rigidbody2D, counting one that waits for its Destroy.
+            if (type == typeof(Rigidbody2D) && GetComponent(type) != null) return null;
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (GetComponent(rc.type) == null) AddComponent(rc.type);
             var c = (Component)Activator.CreateInstance(type, true);
@@ -520,17 +523,19 @@ namespace UnityEngine
             pendingDestroy.Add(o);
         }
 
+        internal static void DestroyImmediate(Object o)
+        {
+            if (o is GameObject g) DestroyTree(g);
+            else if (o is Component c && !(c is Transform)) DestroyComponent(c);
+        }
+
         static void FlushDestroys()
         {
             while (pendingDestroy.Count > 0)
             {
                 var batch = pendingDestroy.ToArray();
                 pendingDestroy.Clear();
-                foreach (var o in batch)
-                {
-                    if (o is GameObject g) DestroyTree(g);
-                    else if (o is Component c && !(c is Transform)) DestroyComponent(c);
-                }
+                foreach (var o in batch) DestroyImmediate(o);
             }
         }
 
