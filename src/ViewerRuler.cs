@@ -194,10 +194,11 @@ namespace StackUp
                 // Major means every fifth multiple of the step, e.g. with step 2 the 0, 10 and 20
                 // m rows.
                 bool major = k % 5 == 0;
+                bool label = major || labelAll;
                 // Sprite, size and label text are rebuilt only when this slot's row index or step
                 // changes or its label must show or hide, so a steady camera costs only the position
                 // update.
-                if (t.k != k || t.step != step || t.label.gameObject.activeSelf != (major || labelAll))
+                if (t.k != k || t.step != step || t.label.gameObject.activeSelf != label)
                 {
                     t.k = k;
                     t.step = step;
@@ -206,7 +207,6 @@ namespace StackUp
                     t.img.enabled = s != null;
                     // A Unity Image with Sprite=None draws a 100x100 white quad: never ship sprite-less.
                     t.rt.sizeDelta = s != null ? s.rect.size * 0.5f : new Vector2(30f, 4f);
-                    bool label = major || labelAll;
                     t.label.gameObject.SetActive(label);
                     // k * step is a whole number for all steps, so rounding only removes float
                     // noise.
