@@ -74,9 +74,9 @@ namespace StackUp
             {
                 // A weak piece every few blocks: breathing room, not a dead hand,
                 // and never two hard pieces back to back.
-                var easyrand = new[] { ShapeId.I, ShapeId.O, ShapeId.T };
-                var easyshape = easyrand[rng.Next(easyrand.Length)];
-                k = new BlockKind(easyshape, rng.Next(2) == 0 ? Mat.Plain : Mat.Tofu);
+                var easy = new[] { ShapeId.I, ShapeId.O, ShapeId.T };
+                var easyShape = easy[rng.Next(easy.Length)];
+                k = new BlockKind(easyShape, rng.Next(2) == 0 ? Mat.Plain : Mat.Tofu);
                 // Tofu is swapped out where the spawn table gives it no weight at this height and
                 // modifier.
                 if (SpawnTable.MaterialWeight(Mat.Tofu, height, modifier) <= 0f) k.mat = Mat.Plain;

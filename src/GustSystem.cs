@@ -90,20 +90,20 @@ namespace StackUp
                 Block target = TowerManager.I != null ? TowerManager.I.Fresh : null;
                 BlockSpawner spawner = BlockSpawner.I;
                 Block drop = null;
-                bool rubble = false;
+                bool queue = false;
                 if (target != null && target.IsFresh) drop = target;
                 else if (spawner != null)
                 {
-                    Block landed = spawner.LastDropped;
-                    if (landed != null && !landed.IsDying && landed.state == BlockState.Falling)
+                    Block last = spawner.LastDropped;
+                    if (last != null && !last.IsDying && last.state == BlockState.Falling)
                     {
-                        drop = landed;
-                        rubble = true;
+                        drop = last;
+                        queue = true;
                     }
                     else if (spawner.Carried != null)
                     {
                         drop = spawner.Carried;
-                        rubble = true;
+                        queue = true;
                     }
                 }
 
@@ -111,10 +111,10 @@ namespace StackUp
                 {
                     // A block that already has a gust waiting takes no second one, and the buffer
                     // is dropped so no charge is spent.
-                    if (rubble && drop.GustQueued) { bufferedUntil = -1f; return; }
+                    if (queue && drop.GustQueued) { bufferedUntil = -1f; return; }
                     if (Charges > 0)
                     {
-                        if (rubble) QueueGust(drop);
+                        if (queue) QueueGust(drop);
                         else DoGust(drop);
                         bufferedUntil = -1f;
                     }

@@ -76,11 +76,11 @@ namespace StackUp
 
         void Refresh()
         {
-            var list10 = SaveData.ListFor(SaveData.Load(), showDaily);
-            this.list.Fill(list10);
+            var scores = SaveData.ListFor(SaveData.Load(), showDaily);
+            list.Fill(scores);
             // Both columns are filled from the same list; each one's firstRank picks its own
             // slice.
-            if (listMore != null) listMore.Fill(list10);
+            if (listMore != null) listMore.Fill(scores);
             if (tabLabel != null) tabLabel.text = showDaily ? "today" : "all time";
         }
     }

@@ -68,12 +68,12 @@ namespace StackUp
                 img.enabled = false;
                 img.raycastTarget = false;
 
-                var go2 = new GameObject("text", typeof(RectTransform));
-                var t2 = (RectTransform)go2.transform;
-                t2.SetParent(rt, false);
-                t2.anchorMin = Vector2.zero; t2.anchorMax = Vector2.one;
-                t2.offsetMin = new Vector2(16f, 0f); t2.offsetMax = new Vector2(-8f, 0f);
-                var txt = go2.AddComponent<TextMeshProUGUI>();
+                var textGo = new GameObject("text", typeof(RectTransform));
+                var textRt = (RectTransform)textGo.transform;
+                textRt.SetParent(rt, false);
+                textRt.anchorMin = Vector2.zero; textRt.anchorMax = Vector2.one;
+                textRt.offsetMin = new Vector2(16f, 0f); textRt.offsetMax = new Vector2(-8f, 0f);
+                var txt = textGo.AddComponent<TextMeshProUGUI>();
                 if (font != null) txt.font = font;
                 txt.fontSize = fontSize;
                 txt.color = inkColor;

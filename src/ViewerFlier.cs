@@ -39,7 +39,7 @@ namespace StackUp
         public Sprite dizzySprite;
         public Sprite bonkSprite;
 
-        /// <summary>Set by ViewerController so a knocked block is the same dynamic cube the replica is.</summary>
+        /// <summary>Set by TowerViewerScreen so a knocked block is the same dynamic cube the replica is.</summary>
         [System.NonSerialized] public TowerReplica replica;
 
         public State Mode => state;
