@@ -35,8 +35,8 @@ namespace StackUp
         /// One logical, extra-transparent-free copy of sprite.bounds per distinct sprite,
         /// filled lazily by DrawnBounds(). Keyed by instance, so the worst case is one
         /// entry per distinct texture a BlockLibrary hands out.
-        private static readonly System.Collections.Generic.Dictionary<Sprite, Bounds> drawnCache =
-            new System.Collections.Generic.Dictionary<Sprite, Bounds>();
+        private static readonly Dictionary<Sprite, Bounds> drawnCache =
+            new Dictionary<Sprite, Bounds>();
 
         public float SpawnTime { get; private set; }
         public float ReleaseTime { get; private set; }
@@ -231,7 +231,7 @@ namespace StackUp
 
             // Mass follows the cells only (4 cells x the material's mass per cell):
             // a scaled-up sprite must not make it heavier.
-            rb.mass = 4f * MatPhysics.MassPerCell(k.mat);
+            rb.mass = Shapes.CellsPerPiece * MatPhysics.MassPerCell(k.mat);
             // Kinematic while carried so SetCarriedPose places it directly and gravity does not
             // act until Release.
             rb.bodyType = RigidbodyType2D.Kinematic;

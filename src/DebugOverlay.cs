@@ -3,8 +3,6 @@ using UnityEngine.InputSystem;
 using TMPro;
 using UnityEngine.UI;
 
-using StackUp;
-
 namespace StackUp
 {
     // Dev-only overlay: F1 toggles the readout, F2/F3 force the next block's material/shape,

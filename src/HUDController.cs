@@ -70,19 +70,19 @@ namespace StackUp
 
         void OnEnable()
         {
-            GameEvents.ScoreChanged += (OnScore);
-            GameEvents.TimeBonus += (OnTimeBonus);
-            GameEvents.QuickDrop += (OnQuick);
-            GameEvents.BreathChanged += (OnBreath);
+            GameEvents.ScoreChanged += OnScore;
+            GameEvents.TimeBonus += OnTimeBonus;
+            GameEvents.QuickDrop += OnQuick;
+            GameEvents.BreathChanged += OnBreath;
             GameEvents.RunStarted += OnRunStarted;
             GameEvents.InspectionDone += OnInspectionDone;
         }
         void OnDisable()
         {
-            GameEvents.ScoreChanged -= (OnScore);
-            GameEvents.TimeBonus -= (OnTimeBonus);
-            GameEvents.QuickDrop -= (OnQuick);
-            GameEvents.BreathChanged -= (OnBreath);
+            GameEvents.ScoreChanged -= OnScore;
+            GameEvents.TimeBonus -= OnTimeBonus;
+            GameEvents.QuickDrop -= OnQuick;
+            GameEvents.BreathChanged -= OnBreath;
             GameEvents.RunStarted -= OnRunStarted;
             GameEvents.InspectionDone -= OnInspectionDone;
         }

@@ -70,17 +70,17 @@ namespace StackUp
 
         void OnEnable()
         {
-            GameEvents.ComboChanged += (OnCombo);
-            GameEvents.Gust += (OnGust);
-            GameEvents.BlockDropped += (OnDrop);
-            GameEvents.Collapse += (OnCollapse);
+            GameEvents.ComboChanged += OnCombo;
+            GameEvents.Gust += OnGust;
+            GameEvents.BlockDropped += OnDrop;
+            GameEvents.Collapse += OnCollapse;
         }
         void OnDisable()
         {
-            GameEvents.ComboChanged -= (OnCombo);
-            GameEvents.Gust -= (OnGust);
-            GameEvents.BlockDropped -= (OnDrop);
-            GameEvents.Collapse -= (OnCollapse);
+            GameEvents.ComboChanged -= OnCombo;
+            GameEvents.Gust -= OnGust;
+            GameEvents.BlockDropped -= OnDrop;
+            GameEvents.Collapse -= OnCollapse;
         }
 
         void AddKick(float attack, float release, Vector2 offset, float angle, float scale)

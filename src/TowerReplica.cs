@@ -52,8 +52,7 @@ namespace StackUp
         {
             if (lastRecord == null) return;
             // Build calls Clear, which leaves lastRecord alone, so the record survives a rebuild.
-            TowerRecord rec = lastRecord;
-            Build(rec);
+            Build(lastRecord);
         }
 
         /// <summary>Sets the hit block moving with the push and lets the still blocks above it, within reach,
