@@ -6,9 +6,7 @@ using UnityEngine.UI;
 namespace StackUp
 {
     /// <summary>Every number shown during gameplay. Pure output: it reads the
-    /// systems and refreshes once per frame, nothing else depends on it.
-    ///
-    /// GDD section 2 is the layout.</summary>
+    /// systems and refreshes once per frame, nothing else depends on it.</summary>
     public class HUDController : MonoBehaviour
     {
         [Header("Text (Kimpo Bold for timer and score, Outfit for the rest)")]
@@ -27,7 +25,7 @@ namespace StackUp
         [Header("Height meter")]
         public RectTransform heightBar;   // the meter image/panel; markers ride on it
         public Image heightFill;            // a fill image is simple and crisp
-        public RectTransform heightMarker;  // tiny tofu floating by the bar (GDD 14)
+        public RectTransform heightMarker;  // tiny tofu floating by the bar
         public RectTransform bestMarker;
         public RectTransform inspectionMarkerTemplate;
 
@@ -37,7 +35,7 @@ namespace StackUp
 
         [Header("Sway and breath")]
         public Image swayFill;
-        public Image[] breathPips; // 3 slots toward the 4th breath (GDD 9)
+        public Image[] breathPips; // 3 slots toward the 4th breath
         public Sprite pipFull, pipEmpty;
 
         [Header("Next boxes")]
@@ -183,7 +181,7 @@ namespace StackUp
             float pulse = low ? 1f + 0.05f * Mathf.Sin(Time.unscaledTime * Mathf.PI * 4f) : 1f;
             timerText.transform.localScale = Vector3.one * pulse;
 
-            // score (pops on change per GDD 18)
+            // score (pops on change)
             scorePunch = Mathf.MoveTowards(scorePunch, 0f, Time.unscaledDeltaTime * 6f);
             scoreText.text = score.Score.ToString();
             scoreText.transform.localScale = Vector3.one * (1f + 0.15f * scorePunch);
@@ -203,7 +201,7 @@ namespace StackUp
             heightNowText.text = "now " + Mathf.FloorToInt(h) + " m";
             heightBestText.text = "best " + Mathf.FloorToInt(best) + " m";
 
-            // GDD 2: next inspection highlight above the meter
+            // next inspection highlight above the meter
             if (nextCriterionText != null && InspectionSystem.I != null)
                 nextCriterionText.text = InspectionSystem.I.NextLabel();
 
@@ -218,7 +216,7 @@ namespace StackUp
 
             UpdateNext();
 
-            // wind arrow scales with strength (GDD 2)
+            // wind arrow scales with strength
             if (windArrow != null && WindSystem.I != null)
             {
                 float s = WindSystem.I.Strength;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace StackUp
 {
-    /// <summary>GDD 4.2: three letters cycled with ↑/↓, ←/→ to choose which one.
+    /// <summary>Three letters cycled with ↑/↓, ←/→ to choose which one.
     /// The default is the last used (SaveFile.lastInitials); your own needs no
     /// extra typing to confirm.</summary>
     public class InitialsEntry : MonoBehaviour

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace StackUp
 {
-    /// <summary>GDD 4.1: the clouds bar grows with a ~0.8s minimum, one tip a run
+    /// <summary>The clouds bar grows with a ~0.8s minimum, one tip a run
     /// with no repeats, then press any key (first launch only). Runs as a coroutine
     /// that completes when play is allowed.</summary>
     public class LoadingScreen : MonoBehaviour

@@ -8,7 +8,7 @@ namespace StackUp
     /// </summary>
     public class TofupiVisual : MonoBehaviour
     {
-        [Header("Hover (GDD 11)")]
+        [Header("Hover")]
         public float bobA = 0.08f;
         public float bobAPeriod = 2.4f;
         public float bobB = 0.03f;
